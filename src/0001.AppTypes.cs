@@ -297,7 +297,7 @@ namespace BatchPrinter
                     {
                         var info = w.Latest(id);
                         // 0x3090 = printing, printed, complete or retained at some point
-                        if (info != null && (info.Mask & Spooler.JOB_STATUS_DELETING) != 0 && (info.EverMask & 0x3090) == 0)
+                        if (info != null && (info.Mask & Spooler.Deleting) != 0 && (info.EverMask & 0x3090) == 0)
                             throw new Exception("Job #" + id + " was cancelled in the Windows queue before it printed");
                     }
                     Log.Write("  job #" + string.Join(", #", ids) + " finished - Windows has handed it to the printer");
@@ -328,8 +328,8 @@ namespace BatchPrinter
 
                 // Show what is happening
                 string stage;
-                if ((job.Mask & Spooler.JOB_STATUS_PRINTING) != 0) stage = "Printing" + (job.TotalPages > 0 ? " page " + Math.Min(job.PagesPrinted + 1, job.TotalPages) + " of " + job.TotalPages : "");
-                else if ((job.Mask & Spooler.JOB_STATUS_SPOOLING) != 0) stage = "Preparing pages";
+                if ((job.Mask & Spooler.Printing) != 0) stage = "Printing" + (job.TotalPages > 0 ? " page " + Math.Min(job.PagesPrinted + 1, job.TotalPages) + " of " + job.TotalPages : "");
+                else if ((job.Mask & Spooler.Spooling) != 0) stage = "Preparing pages";
                 else if (ahead > 0) stage = "Waiting in queue (" + ahead + " ahead)";
                 else stage = "Queued";
                 status(stage + " - job #" + job.Id + copyTag);

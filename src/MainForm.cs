@@ -19,8 +19,6 @@ namespace BatchPrinter
     {
         [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)] private static extern int StrCmpLogicalW(string a, string b);
 
-        private static readonly string[] ImageExt = { ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff" };
-        private static readonly string[] DocExt = { ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".txt", ".rtf" };
         private const string PaperDefault = "Printer's default paper";
         private const int ColNum = 0, ColFile = 1, ColPages = 2, ColStatus = 3, ColFolder = 4;
 
