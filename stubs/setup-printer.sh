@@ -38,7 +38,7 @@ fi
 if ! lpstat -p "$Q" >/dev/null 2>&1; then
   PPD=$(lpinfo -m | grep -i 'cups-pdf/' | sort | head -1 | cut -d' ' -f1)
   [ -n "$PPD" ] || { echo "no cups-pdf PPD (apt-get install printer-driver-cups-pdf)" >&2; exit 1; }
-  lpadmin -p "$Q" -v slowpdf:/ -m "$PPD" -o printer-error-policy=retry-job
+  lpadmin -p "$Q" -v slowpdf:/ -m "$PPD"
 fi
 cupsenable "$Q"
 cupsaccept "$Q"

@@ -22,16 +22,24 @@ namespace BatchPrinter.Tests {
         public const string Printer = "PDF";
         public const int LicensePort = 8765;
 
-        static App() {
-            var ready = new ManualResetEvent(false);
-            var t = new Thread(() => {
-                Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-                marshal = new Control(); marshal.CreateControl();
-                ready.Set();
-                Application.Run();
-            });
-            t.SetApartmentState(ApartmentState.STA); t.IsBackground = true; t.Start();
-            ready.WaitOne();
+        // Started on first use, not in a static constructor: the UI thread itself reads marshal,
+        // which would wait for that constructor to finish.
+        static Control Marshal {
+            get {
+                lock (typeof(App)) {
+                    if (marshal != null) return marshal;
+                    var ready = new ManualResetEvent(false);
+                    var t = new Thread(() => {
+                        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+                        var c = new Control(); c.CreateControl(); marshal = c;
+                        ready.Set();
+                        Application.Run();
+                    });
+                    t.SetApartmentState(ApartmentState.STA); t.IsBackground = true; t.Start();
+                    ready.WaitOne();
+                    return marshal;
+                }
+            }
         }
 
         /// <summary>A clean settings, license and log state; mode null leaves the use type unset.</summary>
@@ -50,10 +58,10 @@ namespace BatchPrinter.Tests {
             Idle();
         }
 
-        public static T Ui<T>(Func<T> f) { return (T)marshal.Invoke(f); }
-        public static void Ui(Action a) { marshal.Invoke(a); }
+        public static T Ui<T>(Func<T> f) { return (T)Marshal.Invoke(f); }
+        public static void Ui(Action a) { Marshal.Invoke(a); }
         /// <summary>Runs on the UI thread without waiting: for clicks that open a modal dialog.</summary>
-        public static void Post(Action a) { marshal.BeginInvoke(a); }
+        public static void Post(Action a) { Marshal.BeginInvoke(a); }
         /// <summary>Lets the UI thread handle everything posted to it so far.</summary>
         public static void Idle() { Ui(() => Application.DoEvents()); }
 
