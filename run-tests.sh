@@ -17,5 +17,5 @@ xvfb-run -a -s "-screen 0 1600x1000x24" mono build/app/xunit.console.exe build/a
     -noappdomain -parallel none "$@" | tee build/test-output.txt
 rc=${PIPESTATUS[0]}
 # The plain closing line: "tests: N passed, N failed".
-awk -F'[:,] *' '/Total: /{print "tests: " ($4-$8-$10) " passed, " ($6+$8) " failed"}' build/test-output.txt
+awk -F'[:,] *' '/Total: /{print "tests: " ($2-$4-$6-$8) " passed, " ($4+$6) " failed"}' build/test-output.txt
 exit $rc
