@@ -397,6 +397,7 @@ namespace BatchPrinter {
                 // Only a fully correct test marks the printer as tested; any change asks for
                 // another run.
                 hasTestedDuplex = true;
+                OnDuplexChanged();
                 SaveSettings();
                 MessageBox.Show(this, "Double-sided printing is set up for this printer.\n\nBack sides: " + backOrderBox.SelectedItem + "\nTurn the stack: " + turnBox.SelectedItem, "ZALNETEC-Batch Printer", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
