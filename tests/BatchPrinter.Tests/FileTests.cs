@@ -10,7 +10,7 @@ using static BatchPrinter.Tests.App;
 
 namespace BatchPrinter.Tests;
 
-// Issue 4: adding the files to print and arranging them in the list.
+// Issue 6: adding the files to print and arranging them in the list.
 public class FileTests {
     const string AddFiles = "Choose files to print", AddFolder = "Open the folder", Whole = "Add this whole folder";
 
