@@ -491,8 +491,7 @@ namespace BatchPrinter
                         float scale = Math.Min((float)area.Width / img.Width, (float)area.Height / img.Height);
                         float w = img.Width * scale, h = img.Height * scale;
                         float x = area.Left + (area.Width - w) / 2, y = area.Top + (area.Height - h) / 2;
-                        ev.Graphics.PageUnit = GraphicsUnit.Pixel;
-                        ev.Graphics.DrawImage(img, x, y, w, h);   // PageUnit = pixels, so page units are printer device pixels
+                        ev.Graphics.DrawImage(img, x, y, w, h);   // the page unit stays hundredths of an inch, as MarginBounds
                         // frame is captured and advanced per page. A new PrintImage call starts
                         // again at 0.
                         frame++; ev.HasMorePages = frame < frames;

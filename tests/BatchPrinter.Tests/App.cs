@@ -122,6 +122,8 @@ namespace BatchPrinter.Tests {
         }
 
         public void Dispose() {
+            // A test that failed mid-batch: stop the batch and close without the "still printing" question.
+            foreach (string f in new[] { "cancel", "busy" }) typeof(MainForm).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, f == "cancel");
             Ui(() => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != Form).ToList()) f.Dispose(); Form.Close(); Form.Dispose(); });
         }
     }
