@@ -123,13 +123,23 @@ namespace BatchPrinter {
             PaperChoice known = item == null || item == PaperDefault ? null : KnownPapers.FirstOrDefault(p => p.Name == item);
             if (known != null) return known;
             // Kind 0 keeps the printer's own paper; the name is only for messages.
-            string name = "the printer's default";
+            return new PaperChoice { Kind = 0, Name = DefaultPaperName(SettingsOf(printer)) ?? "the printer's default" };
+        }
+
+        // The printer's settings, or null when there is no such printer.
+        static PrinterSettings SettingsOf(string printer) {
             try {
+                if (printer == null) return null;
                 PrinterSettings ps = new PrinterSettings { PrinterName = printer };
-                if (printer != null && ps.IsValid && !string.IsNullOrEmpty(ps.DefaultPageSettings.PaperSize.PaperName)) name = ps.DefaultPageSettings.PaperSize.PaperName;
+                return ps.IsValid ? ps : null;
             }
-            catch { }
-            return new PaperChoice { Kind = 0, Name = name };
+            catch { return null; }
+        }
+
+        // The name of the paper the printer uses by default, or null when it can't be read.
+        static string DefaultPaperName(PrinterSettings ps) {
+            try { return ps != null && !string.IsNullOrEmpty(ps.DefaultPageSettings.PaperSize.PaperName) ? ps.DefaultPageSettings.PaperSize.PaperName : null; }
+            catch { return null; }
         }
 
         void FillDuplexOptions(PrintOptions o) {
@@ -229,9 +239,9 @@ namespace BatchPrinter {
             return paper == null || paper.Kind == 0 ? "" : ",paper=" + paper.Name;
         }
 
+        // Only PDFs with SumatraPDF reach the stacks, so Submit sends them through SumatraPDF.
         string SendPages(RowData row, PrintOptions o, string pages) {
-            PrintWithSumatra(row.Path, o, pages);
-            return "SumatraPDF pages " + (pages.Length > 60 ? pages.Substring(0, 60) + "..." : pages);
+            return Submit(row.Path, o, pages);
         }
 
         // ===== Double-sided by hand =====
