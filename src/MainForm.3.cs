@@ -331,13 +331,14 @@ namespace BatchPrinter {
             using (PrintDocument pd = NewPrintDocument(o, TestDocName)) {
                 int i = 0;
                 pd.PrintPage += (s, e) => {
-                    // The fonts are created for every page and not disposed.
+                    // The fonts are created for every page and disposed once it is drawn.
                     Font num = new Font("Arial", 96, FontStyle.Bold);
                     Font big = new Font("Arial", 18, FontStyle.Bold);
                     Font small = new Font("Arial", 10);
                     e.Graphics.DrawString(numbers[i], num, Brushes.Black, 60, 120);
                     e.Graphics.DrawString("TOP OF PAGE", big, Brushes.Black, 60, 60);
                     e.Graphics.DrawString("Double-sided test\nThis is the " + (backs ? "back" : "front") + " side.", small, Brushes.Black, 60, 300);
+                    num.Dispose(); big.Dispose(); small.Dispose();
                     i++;
                     // i counts printed pages; printing stops after the last entry in numbers.
                     e.HasMorePages = i < numbers.Length;
