@@ -323,7 +323,7 @@ namespace BatchPrinter
         private static bool IsPrintable(string f)
         {
             // Extensions are lower-cased before the lookup because the tables only hold lower-case
-            // entries; ".PDF" is not in either table.
+            // entries; ".PDF" is not in either table, so it is looked up as ".pdf".
             return IsImage(f) || DocExt.Contains(Path.GetExtension(f).ToLowerInvariant());
         }
 
