@@ -43,7 +43,7 @@ namespace BatchPrinter {
 
             /// <summary>Manual double-sided only: sheets printed per go (none are stacked higher than this), and
             /// how the paper in the tray is turned over when the backs are printed.</summary>
-            public int SheetsPerStack = 20;
+            public int SheetsPerStack = MaxSheetsPerStack;
             public bool ReverseBacks = true;
             public bool TurnTopToBottom;
 

@@ -331,7 +331,7 @@ namespace BatchPrinter
             list.Resize += (s, e) => StretchLastColumn();
             // Only a manual change to a column other than File calls StretchLastColumn again, so
             // dragging the File column keeps its new width.
-            list.ColumnWidthChanged += (s, e) => { if (e.ColumnIndex != 1) { StretchLastColumn(); } }; // "File" stays elastic
+            list.ColumnWidthChanged += (s, e) => { if (e.ColumnIndex != ColFile) { StretchLastColumn(); } }; // "File" stays elastic
             list.SelectedIndexChanged += (s, e) => ShowSelectedPreview();
             list.ItemDrag += (s, e) => DragRows();
             list.DoubleClick += (s, e) =>

@@ -22,7 +22,7 @@ namespace BatchPrinter
         void SetRow(ListViewItem item, string text, Color? color)
         {
             UI(() => {
-                item.SubItems[3].Text = text;
+                item.SubItems[ColStatus].Text = text;
                 if (color.HasValue) item.ForeColor = color.Value;
                 if (item.ListView != null) item.ListView.Invalidate(item.Bounds);
             });
@@ -296,8 +296,8 @@ namespace BatchPrinter
                     foreach (int id in ids)
                     {
                         var info = w.Latest(id);
-                        // 0x3090 = printing, printed, complete or retained at some point
-                        if (info != null && (info.Mask & Spooler.Deleting) != 0 && (info.EverMask & 0x3090) == 0)
+                        // Progressed = printing, printed, complete or retained at some point
+                        if (info != null && (info.Mask & Spooler.Deleting) != 0 && (info.EverMask & Spooler.Progressed) == 0)
                             throw new Exception("Job #" + id + " was cancelled in the Windows queue before it printed");
                     }
                     Log.Write("  job #" + string.Join(", #", ids) + " finished - Windows has handed it to the printer");
@@ -335,9 +335,9 @@ namespace BatchPrinter
                 status(stage + " - job #" + job.Id + copyTag);
 
                 // Is it stuck (error / offline / paper out / blocked / needs the user, queue paused, no progress)?
-                // 0x662 = error, offline, paper out, blocked, user intervention
+                // Problem = error, offline, paper out, blocked, user intervention
                 string problem = null;
-                if ((job.Mask & 0x662) != 0) problem = "The printer reported: " + Spooler.Describe(job.Mask & 0x662) + ".";
+                if ((job.Mask & Spooler.Problem) != 0) problem = "The printer reported: " + Spooler.Describe(job.Mask & Spooler.Problem) + ".";
                 else if (queueWasPaused) problem = "The Windows print queue for this printer is PAUSED.";
                 else if (sw.Elapsed.TotalMinutes >= 5) problem = "No progress for " + (int)sw.Elapsed.TotalMinutes + " minutes.";
 
