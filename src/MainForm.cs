@@ -407,7 +407,7 @@ namespace BatchPrinter
             // selection the user already has is left alone.
             if (added > 0 && list.SelectedItems.Count == 0) list.Items[list.Items.Count - added].Selected = true;
             Log.Write("Added " + added + " file(s)" + (duplicates > 0 ? ", skipped " + duplicates + " already in the list" : "") + (problems.Count > 0 ? ", " + problems.Count + " problem(s)" : "") + ".");
-            foreach (string pr in problems.Take(MaxSheetsPerStack)) Log.Write("  could not read: " + pr);
+            foreach (string pr in problems.Take(20)) Log.Write("  could not read: " + pr);
             if (problems.Count > 0)
                 MessageBox.Show(this, problems.Count + " item(s) could not be read (see the activity log). Everything else was added.",
                     "ZALNETEC-Batch Printer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
