@@ -120,7 +120,7 @@ namespace BatchPrinter
             logPanel.Controls.Add(logIn);
 
             // ---- right column ---------------------------------------------
-            var right2 = new Panel { Dock = DockStyle.Right, Width = S(396), Padding = new Padding(0, S(16), S(16), S(12)), BackColor = Theme.Bg };
+            var rightColumn = new Panel { Dock = DockStyle.Right, Width = S(396), Padding = new Padding(0, S(16), S(16), S(12)), BackColor = Theme.Bg };
             var actions = new Panel { Dock = DockStyle.Bottom, Height = S(118), BackColor = Theme.Bg, Padding = new Padding(0, S(10), 0, 0) };
             printBtn = new FlatButton("PRINT ALL", "\uE749", BtnKind.Big) { Dock = DockStyle.Top, Height = S(56) };
             printBtn.Click += (s, e) => StartPrinting(false);
@@ -173,8 +173,8 @@ namespace BatchPrinter
             stack.Controls.Add(BuildOptionsCard(cardWidth));
             stack.Controls.Add(BuildDuplexCard(cardWidth));
             scroll.Controls.Add(stack);
-            right2.Controls.Add(scroll);
-            right2.Controls.Add(actions);
+            rightColumn.Controls.Add(scroll);
+            rightColumn.Controls.Add(actions);
 
             // ---- files card -----------------------------------------------
             var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(S(16), S(16), S(14), S(12)), BackColor = Theme.Bg };
@@ -203,7 +203,7 @@ namespace BatchPrinter
             // last, takes the top edge first, then the footer, log panel and right column take
             // theirs. The fill panel gets whatever is left.
             Controls.Add(content);
-            Controls.Add(right2);
+            Controls.Add(rightColumn);
             Controls.Add(logPanel);
             Controls.Add(footer);
             Controls.Add(header);
@@ -242,9 +242,7 @@ namespace BatchPrinter
             sortBtn = Tool("Sort A-Z", "\uE8CB", BtnKind.Secondary, "Sort by file name (1, 2, 10 in number order)", (s, e) => SortByName());
             reverseBtn = Tool("Reverse", "\uE8AB", BtnKind.Secondary, "Reverse the order of the list", (s, e) => ReverseList());
             previewBtn = Tool("Preview", "\uE8FF", BtnKind.Ghost, "Show or hide the preview", (s, e) => SetPreviewOpen(!previewOpen));
-            Control divider1 = Sep();
-            Control divider2 = Sep();
-            tools.Controls.AddRange(new Control[] { addFilesBtn, addFolderBtn, divider1, removeBtn, clearBtn, divider2, upBtn, downBtn, sortBtn, reverseBtn, previewBtn });
+            tools.Controls.AddRange(new Control[] { addFilesBtn, addFolderBtn, Sep(), removeBtn, clearBtn, Sep(), upBtn, downBtn, sortBtn, reverseBtn, previewBtn });
 
             var filterRow = new TableLayoutPanel
             {

@@ -102,7 +102,7 @@ namespace BatchPrinter
                 Finish(item, oc, csv, sw.Elapsed.TotalSeconds, ref printed, ref unconfirmed, ref failed, ref skipped, all);
                 // progressStart offsets the bar when this pass is one part of a longer run. The
                 // bar is only reset when progressStart is 0.
-                int step = progressStart + (pos);
+                int step = progressStart + pos;
                 UI(() => progress.Value = Math.Min(progress.Maximum, step));
                 if (o.Delay > 0 && n < todo.Count - 1)
                     for (int i = 0; i < o.Delay * 10 && !cancel; i++) Thread.Sleep(100);   // cancel waits the short way
@@ -467,8 +467,7 @@ namespace BatchPrinter
                 if (frames == 1) ApplyExifOrientation(img);   // single photo: fix the sideways phone shot
                 int frame = 0;
 
-                var doc = new PrintDocument();
-                using (doc)
+                using (var doc = new PrintDocument())
                 {
                     doc.PrinterSettings.PrinterName = o.Printer;
                     if (!doc.PrinterSettings.IsValid) throw new Exception("Printer not available");
