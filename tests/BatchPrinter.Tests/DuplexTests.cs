@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace BatchPrinter.Tests {
-    // Issue 5: double-sided printing by hand, automatic, and the test print.
+    // Double-sided printing by hand, automatic, and the test print.
     public class DuplexTests {
         const string Out = "/var/spool/cups-pdf/out";
         // Mono's printing to CUPS (blank back pages, test pages, images) sends no job title.

@@ -9,7 +9,7 @@ using Xunit;
 using static BatchPrinter.Tests.App;
 
 namespace BatchPrinter.Tests {
-    // Issue 6: adding the files to print and arranging them in the list.
+    // Adding the files to print and arranging them in the list.
     public class FileTests {
         const string AddFiles = "Choose files to print", AddFolder = "Open the folder", Whole = "Add this whole folder";
 

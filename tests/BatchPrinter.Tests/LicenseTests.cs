@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace BatchPrinter.Tests {
-    // Issue 7: use type, business trial, license key and license server.
+    // Use type, business trial, license key and license server.
     public class LicenseTests {
         const string Trial = "Business trial - 30 days left", Ended = "Business trial ended - license required";
         const string Closed = "http://127.0.0.1:1/validate";   // nothing listens on port 1

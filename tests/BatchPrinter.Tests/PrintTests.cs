@@ -8,7 +8,7 @@ using Xunit;
 using C = System.Drawing.Color;
 
 namespace BatchPrinter.Tests {
-    // Issue 3: PRINT ALL, Pause/Continue, Stop, Reprint failed and the printer-problem dialog.
+    // PRINT ALL, Pause/Continue, Stop, Reprint failed and the printer-problem dialog.
     public class PrintTests {
         const string Q = "BPPaused";   // our own queue to pause, removed after use
         static string Dir() { return Files.Dir() + "/t" + Guid.NewGuid().ToString("N").Substring(0, 6); }

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace BatchPrinter.Tests {
-    // Issue 2: the main window, its settings, the log panel, Help/About and Locate SumatraPDF.
+    // The main window, its settings, the log panel, Help/About and Locate SumatraPDF.
     public class WindowTests {
         [Fact]
         public void ChoicesOnTheCardsComeBackAfterARestart() {
