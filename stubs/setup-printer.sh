@@ -35,7 +35,9 @@ EOF
   chmod 0700 "$B"
 fi
 
-if ! lpstat -p "$Q" >/dev/null 2>&1; then
+# Debian's cups-pdf can make its own queue "PDF" on cups-pdf:/ at cupsd's first start; it is
+# pointed at the slow backend as well.
+if ! lpstat -v "$Q" 2>/dev/null | grep -q "slowpdf:/"; then
   PPD=$(lpinfo -m | grep -i 'cups-pdf/' | sort | head -1 | cut -d' ' -f1)
   [ -n "$PPD" ] || { echo "no cups-pdf PPD (apt-get install printer-driver-cups-pdf)" >&2; exit 1; }
   lpadmin -p "$Q" -v slowpdf:/ -m "$PPD"
